@@ -129,7 +129,7 @@ namespace CartChargingStation
                 // A crystal upgrade merges into the cart's capacity once it can be consumed.
                 if (item.TryGetComponent<ExpansionItem>(out var expansion))
                 {
-                    if (!expansion.ForSale && expansion.Kind == ExpansionKind.Crystals &&
+                    if (!expansion.ForSale && expansion.Kind == UpgradeKind.Battery &&
                         expansion.Consume())
                     {
                         state.Capacity += ChargingFeature.ExpansionCapacity.Value;

@@ -41,9 +41,9 @@ sealed class ExpansionItem : MonoBehaviour, IPunInstantiateMagicCallback
         ForSale = forSale;
         Banked = banked;
         PriceK = price;
-        // Slot 6 is either a kind number or a bool, where true means Recharge and false means
-        // Quality.
-        Kind = data[6] is int kind ? (UpgradeKind)kind : (bool)data[6] ? UpgradeKind.Recharge : UpgradeKind.Quality;
+        // Slot 6 is either a kind number or a bool, where true means Compression and false means
+        // Battery.
+        Kind = data[6] is int kind ? (UpgradeKind)kind : (bool)data[6] ? UpgradeKind.Compression : UpgradeKind.Battery;
         if (ForSale) ExpansionShop.TrackSale(this);
         ExpansionShop.ProtectBattery(gameObject);
     }
