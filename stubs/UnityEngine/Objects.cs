@@ -40,6 +40,17 @@ namespace UnityEngine
             root.SetScene(SceneManager.Persistent);
         }
 
+        /// <summary>The active components of that type in every scene.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Object
+        {
+            var found = new List<T>();
+            foreach (var gameObject in EngineLoop.Objects)
+                if (gameObject.activeInHierarchy)
+                    foreach (var component in gameObject.components)
+                        if (component is T match) found.Add(match);
+            return found.ToArray();
+        }
+
         /// <summary>Copies the object with its components and children; references inside the copied
         /// hierarchy point at the copies.</summary>
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
