@@ -73,6 +73,14 @@ internal static class World
         return item;
     }
 
+    /// <summary>Puts modules of those kinds in the cart and lets the workshop install them.</summary>
+    public static CartUpgrades Install(PhysGrabCart cart, params UpgradeKind[] kinds)
+    {
+        foreach (var kind in kinds) Expansion(kind, cart.transform.position);
+        Host.Run(0.5f);
+        return Compressor.Status(cart)!;
+    }
+
     public static CartBatteryState Battery(Component cart) => cart.GetComponent<CartReadout>().BatteryForDisplay();
 
     /// <summary>The text both side panels of the cart's readout draw, matched against the digits of text.</summary>
