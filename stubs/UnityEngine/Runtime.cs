@@ -22,7 +22,7 @@ namespace UnityEngine
 
         public static void Run(float seconds, float deltaTime = 0.02f)
         {
-            for (var elapsed = 0f; elapsed < seconds; elapsed += deltaTime) Step(deltaTime);
+            for (var frames = Math.Round(seconds / deltaTime); frames > 0; frames--) Step(deltaTime);
         }
 
         public static void Step(float deltaTime = 0.02f)
