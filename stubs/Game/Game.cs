@@ -31,6 +31,7 @@ public class RunManager : MonoBehaviour
     public const string Level = "Level", Lobby = "Lobby", Shop = "Shop", Menu = "Main Menu";
     public static RunManager instance;
     public string levelCurrent = Menu;
+    private float _restartAt = -1f;
 
     private void Awake()
     {
@@ -38,10 +39,18 @@ public class RunManager : MonoBehaviour
         DontDestroyOnLoad(gameObject);
     }
 
+    private void Update()
+    {
+        if (_restartAt < 0f || Time.time < _restartAt) return;
+        _restartAt = -1f;
+        SceneManager.LoadScene(levelCurrent);
+    }
+
     /// <summary>Loads the level's scene. Outside the menu the game hides the cursor.</summary>
     public void ChangeLevel(string level)
     {
         levelCurrent = level;
+        _restartAt = -1f;
         Cursor.visible = level == Menu;
         SceneManager.LoadScene(level);
     }
@@ -54,8 +63,9 @@ public class RunManager : MonoBehaviour
         StatsManager.instance.itemsPurchased.Clear();
     }
 
+    /// <summary>Fades out, then loads the level's scene again.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RestartScene() => SceneManager.LoadScene(levelCurrent);
+    public void RestartScene() => _restartAt = Time.time + 0.5f;
 }
 
 public class Item
