@@ -9,6 +9,6 @@ using UnityEngine;
 var seconds = args.Length > 0 ? float.Parse(args[0], CultureInfo.InvariantCulture) : 5f;
 Paths.ConfigPath = Path.Combine(AppContext.BaseDirectory, "BepInEx", "config");
 // The game's own assembly is loaded before the loader starts, as in the game.
-Console.WriteLine($"Game: {typeof(SemiFunc).Assembly.GetName().Name}");
+_ = typeof(SemiFunc).Assembly;
 Chainloader.LoadPlugins(typeof(CartWorkshop.Plugin).Assembly);
 EngineLoop.Run(seconds);

@@ -58,8 +58,11 @@ namespace ScalerCore
 
     public static class ScaleManager
     {
-        /// <summary>Raised with the old object, its replacement and the replacement's controller.</summary>
+        /// <summary>Raised with the old object, its replacement and the replacement's controller; nothing
+        /// respawns in the stand-in.</summary>
+#pragma warning disable CS0067
         public static event Action<GameObject, GameObject, ScaleController>? ObjectRespawned;
+#pragma warning restore CS0067
 
         public static ScaleController? GetController(GameObject target) => target.GetComponent<ScaleController>();
 
