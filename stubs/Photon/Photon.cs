@@ -32,7 +32,6 @@ namespace Photon.Realtime
 
         public int ActorNumber { get; }
         public string NickName { get; set; }
-        public bool IsLocal => ReferenceEquals(this, Photon.Pun.PhotonNetwork.LocalPlayer);
         public Hashtable CustomProperties { get; } = new Hashtable();
 
         public bool SetCustomProperties(Hashtable propertiesToSet)
@@ -42,8 +41,6 @@ namespace Photon.Realtime
                 else CustomProperties[pair.Key] = pair.Value;
             return true;
         }
-
-        public override string ToString() => $"#{ActorNumber:00} '{NickName}'";
     }
 
     public class Room

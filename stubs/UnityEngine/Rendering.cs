@@ -140,14 +140,11 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh? sharedMesh { get; set; }
-        public Mesh? mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
         public Material? sharedMaterial { get; set; }
-        public Material? material { get => sharedMaterial; set => sharedMaterial = value; }
         public Bounds localBounds => GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? default;
     }
 

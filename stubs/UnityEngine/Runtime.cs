@@ -31,7 +31,6 @@ namespace UnityEngine
             Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
             Time.realtimeSinceStartup += deltaTime;
-            Time.frameCount++;
             var behaviours = new List<MonoBehaviour>();
             foreach (var gameObject in Objects.ToArray())
                 if (gameObject.activeInHierarchy)
@@ -93,7 +92,6 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public static class Screen
