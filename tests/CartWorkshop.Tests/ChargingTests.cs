@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
 using CartChargingStation;
 using UnityEngine;
 using WeaponUpgradeStation.Integration;
@@ -113,9 +111,6 @@ public sealed class ChargingTests
         Assert.Equal(1f, station.chargeFloat);
     }
 
-    private static string SavePath(string save) => Path.Combine(Host.ConfigDir, "CartChargingStation",
-        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(save))) + ".xml");
-
     [Fact]
     public void RunStateIsSavedAndLoadedWithTheGame()
     {
@@ -155,7 +150,7 @@ public sealed class ChargingTests
         Assert.Equal(0, RunState.Pending);
         Assert.Contains("Cart save does not match the selected game checkpoint.", Host.LogSince(mark));
         stats.runStats["save level"] = 3;
-        File.WriteAllText(SavePath("checkpoint"), "<cart checkpoint=\"3\" pending=\"4\"><battery id=\"truck:default\" /></cart>");
+        File.WriteAllText(Host.SaveFile("CartChargingStation", "checkpoint"), "<cart checkpoint=\"3\" pending=\"4\"><battery id=\"truck:default\" /></cart>");
         stats.LoadGame("checkpoint", new List<string>());
         Assert.Equal(0, RunState.Pending);
         Assert.Contains("Cart load failed", Host.LogSince(mark));

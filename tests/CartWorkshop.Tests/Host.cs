@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -37,6 +38,10 @@ public sealed class Host
     public static string ConfigDir { get; private set; } = "";
     public static int Mark => Output.Length;
     public static string LogSince(int mark) => Output.ToString(mark, Output.Length - mark);
+
+    /// <summary>Where a part saves its state for that game save: a folder of the config path, named by the save's hash.</summary>
+    public static string SaveFile(string folder, string save) => Path.Combine(ConfigDir, folder,
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(save))) + ".xml");
 
     public static string NewFolder() => Directory.CreateTempSubdirectory("cartworkshop").FullName;
 

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
 using CartChargingStation;
 using ExitGames.Client.Photon;
 using Photon.Pun;
@@ -162,8 +160,7 @@ public sealed class MultiplayerTests : IDisposable
     {
         PhotonNetwork.SetLocalPlayer(_client);
         StatsManager.instance.SaveGame("client save");
-        var name = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("client save"))) + ".xml";
-        Assert.False(File.Exists(Path.Combine(Host.ConfigDir, "CartChargingStation", name)));
-        Assert.False(File.Exists(Path.Combine(Host.ConfigDir, "CartWorkshop", name)));
+        Assert.False(File.Exists(Host.SaveFile("CartChargingStation", "client save")));
+        Assert.False(File.Exists(Host.SaveFile("CartWorkshop", "client save")));
     }
 }
