@@ -100,11 +100,11 @@ internal sealed class WorkshopNetwork : MonoBehaviour
         _received = data;
     }
 
-    // The number styles reject signs and exponents.
+    // The number styles reject signs and exponents; the NaN and infinity symbols still parse.
     private static bool Level(string text, out int value) =>
         int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out value);
 
     private static bool Percent(string text, out float value) =>
         float.TryParse(text, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out value) &&
-        !float.IsInfinity(value);
+        !float.IsNaN(value) && !float.IsInfinity(value);
 }

@@ -1,6 +1,8 @@
 // Photon PUN 2 stand-in (networking: plain stand-in in one process). A room holds players with
 // custom properties; the host chooses which player is local, so host and client sides run in one
-// process on the same objects. An RPC reaches those objects with the sender as info.Sender.
+// process on the same objects. The local player keeps its custom properties from room to room, so
+// they are there again in the next room it makes. An RPC reaches those objects with the sender as
+// info.Sender.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -165,7 +167,9 @@ namespace Photon.Pun
         public static bool CreateRoom(string roomName)
         {
             CurrentRoom = new Room(roomName);
+            var properties = LocalPlayer.CustomProperties;
             LocalPlayer = CurrentRoom.AddPlayer(LocalPlayer.NickName);
+            LocalPlayer.SetCustomProperties(properties);
             CurrentRoom.MasterClientId = LocalPlayer.ActorNumber;
             return true;
         }
@@ -173,7 +177,9 @@ namespace Photon.Pun
         public static bool LeaveRoom()
         {
             CurrentRoom = null;
-            LocalPlayer = new Player(-1, LocalPlayer.NickName);
+            var left = new Player(-1, LocalPlayer.NickName);
+            left.SetCustomProperties(LocalPlayer.CustomProperties);
+            LocalPlayer = left;
             return true;
         }
 

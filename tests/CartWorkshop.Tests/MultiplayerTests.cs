@@ -121,7 +121,11 @@ public sealed class MultiplayerTests : IDisposable
     {
         var cart = Cart(Vector3.zero, 600);
         World.Install(cart, UpgradeKind.Compression, UpgradeKind.Pocket);
-        PhotonNetwork.SetLocalPlayer(_client);
+        // The host makes a new room, where its published upgrades reach a client that joins.
+        PhotonNetwork.LeaveRoom();
+        PhotonNetwork.CreateRoom("Next cart room");
+        Host.Run(0.3f);
+        PhotonNetwork.SetLocalPlayer(PhotonNetwork.CurrentRoom!.AddPlayer("Client"));
         Host.Level(RunManager.Level);
         var copy = Cart(Vector3.zero, 600);
         var avatar = new GameObject("Client").AddComponent<PlayerAvatar>();
@@ -143,7 +147,7 @@ public sealed class MultiplayerTests : IDisposable
         _host.SetCustomProperties(new Hashtable
         {
             { "ccs:carts", "501,0.50,1.00;502,-1,1.00;x;503,2.00,1.00;" },
-            { "cw:upgrades", "601,2,1,0,1,40,25,50,0;602,-1,0,0,0,0,0,0,0;603,1;" },
+            { "cw:upgrades", "601,2,1,0,1,40,25,50,0;602,-1,0,0,0,0,0,0,0;603,1;604,1,1,0,0,NaN,NaN,NaN,0;" },
         });
         As(_client);
         Assert.Equal(0.5f, NetworkSession.RemoteBattery(501)!.Charge);
@@ -153,6 +157,7 @@ public sealed class MultiplayerTests : IDisposable
         Assert.True(WorkshopNetwork.Remote(601)!.Pocket);
         Assert.Null(WorkshopNetwork.Remote(602));
         Assert.Null(WorkshopNetwork.Remote(603));
+        Assert.Null(WorkshopNetwork.Remote(604));
     }
 
     [Fact]
