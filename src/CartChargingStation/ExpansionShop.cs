@@ -126,10 +126,10 @@ namespace CartChargingStation
             else
             {
                 // There are always two batteries, then one of each offered kind, then random picks
-                // until 12 items. With 4 kinds and a pocket limit of 1, that gives 2 + 4 = 6
-                // items; pocket then leaves the supply, and the last 6 are drawn from batteries
-                // and the other 3 kinds. With more than 10 kinds the list passes 12 and no random
-                // picks are made.
+                // until the configured Count. With 4 kinds, a pocket limit of 1 and Count 12, that
+                // gives 2 + 4 = 6 items; pocket then leaves the supply, and the last 6 are drawn
+                // from batteries and the other 3 kinds. With more than Count - 2 kinds the list
+                // passes Count and no random picks are made.
                 sequence.Add(UpgradeKind.Battery);
                 sequence.Add(UpgradeKind.Battery);
                 // Battery is always in the supply, so the random draw never picks from an empty
@@ -143,7 +143,7 @@ namespace CartChargingStation
                         if (kind == UpgradeKind.Pocket && --pocketLeft == 0)
                             supply.Remove(kind);
                     }
-                while (sequence.Count < 12)
+                while (sequence.Count < ChargingFeature.ShopCount.Value)
                 {
                     UpgradeKind pick = supply[UnityEngine.Random.Range(0, supply.Count)];
                     sequence.Add(pick);

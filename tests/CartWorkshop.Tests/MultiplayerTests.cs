@@ -65,14 +65,14 @@ public sealed class MultiplayerTests : IDisposable
         new GameObject("Checkout").AddComponent<ExtractionPoint>().isShop = true;
         Host.Run(1.5f);
         var stock = UnityEngine.Object.FindObjectsOfType<ExpansionItem>();
-        Assert.Equal(12, stock.Length);
+        Assert.Equal(ChargingFeature.ShopCount.Value, stock.Length);
         Assert.All(stock, item => Assert.True(item.ForSale && item.GetComponent<PhotonView>().ViewID > 0));
         Assert.Contains(stock, item => item.Kind == UpgradeKind.Weight && item.PriceK == 60);
         Assert.Single(UnityEngine.Object.FindObjectsOfType<PhotonView>(), view => view.name.StartsWith("Cart Expansion Shelf"));
         PhotonNetwork.SetLocalPlayer(_client);
         RunManager.instance.RestartScene();
         Host.Run(0.1f);
-        Assert.Equal(12, UnityEngine.Object.FindObjectsOfType<ExpansionItem>().Length);
+        Assert.Equal(stock.Length, UnityEngine.Object.FindObjectsOfType<ExpansionItem>().Length);
         PhotonNetwork.SetLocalPlayer(_host);
         RunManager.instance.RestartScene();
         Host.Run(0.1f);

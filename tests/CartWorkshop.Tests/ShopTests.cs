@@ -36,7 +36,7 @@ public sealed class ShopTests
     {
         var (_, stock) = Shop(boughtCarts: 1);
         Assert.Single(UnityEngine.Object.FindObjectsOfType<MeshRenderer>(), renderer => renderer.name == "Cart Expansion Shelf");
-        Assert.Equal(12, stock.Length);
+        Assert.Equal(ChargingFeature.ShopCount.Value, stock.Length);
         Assert.All(stock, item => Assert.True(item.ForSale));
         Assert.True(stock.Count(item => item.Kind == UpgradeKind.Battery) >= 2);
         Assert.All(stock.Where(item => item.Kind == UpgradeKind.Battery), item => Assert.Equal(50, item.PriceK));
@@ -52,7 +52,7 @@ public sealed class ShopTests
         Assert.DoesNotContain(stock, item => item.Kind == UpgradeKind.Pocket);
         checkout.ShopSetup();
         Host.Run(1.5f);
-        Assert.Equal(12, UnityEngine.Object.FindObjectsOfType<ExpansionItem>().Length);
+        Assert.Equal(stock.Length, UnityEngine.Object.FindObjectsOfType<ExpansionItem>().Length);
     }
 
     [Fact]
