@@ -237,7 +237,7 @@ namespace CartChargingStation
             }
             // Adds the station charge drained this frame, expressed in units of batteryChargeCost,
             // to what ChargeItems returned, e.g. 0.01 drained at a cost of 0.005 adds 2.
-            __result = __result + crystalAmount * sourcePerCrystal / costPerCrystal;
+            __result += crystalAmount * sourcePerCrystal / costPerCrystal;
         }
 
         private static HarmonyMethod Hook(string name) => new HarmonyMethod(typeof(CartCharge), name);

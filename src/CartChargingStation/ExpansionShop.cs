@@ -76,8 +76,7 @@ namespace CartChargingStation
 
         private static void ShopSetup(MonoBehaviour __instance)
         {
-            object isShop = _extractShop.GetValue(__instance);
-            if (isShop is bool shop && shop)
+            if (_extractShop.GetValue(__instance) is bool shop && shop)
                 __instance.StartCoroutine(PlaceShopStock(__instance));
         }
 
@@ -455,7 +454,7 @@ namespace CartChargingStation
             List<ExpansionItem> result = new List<ExpansionItem>();
             GameObject extractionRoom = checkout != null ? _extractRoom.GetValue(checkout) as GameObject : null;
             Component customer = extractionRoom != null
-                ? extractionRoom.GetComponentInChildren(_room, true) ?? (Component)extractionRoom.GetComponentInParent(_room)
+                ? extractionRoom.GetComponentInChildren(_room, true) ?? extractionRoom.GetComponentInParent(_room)
                 : null;
             foreach (ExpansionItem item in Sale)
             {

@@ -191,9 +191,9 @@ namespace CartChargingStation
             if (!CompatibleRoom()) return;
             var scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
             // Scene handles differ on each load, so state from the previous scene is dropped.
-            if ((int)scene.handle != _sceneHandle)
+            if (scene.handle != _sceneHandle)
             {
-                _sceneHandle = (int)scene.handle;
+                _sceneHandle = scene.handle;
                 _snapshot = null; _remote.Clear();
             }
 

@@ -199,7 +199,7 @@ internal sealed partial class CartAssist : MonoBehaviour
     Row("Cart upgrades");
     // Without a CartReadout or a displayable battery the charge row is left out and later rows
     // move up.
-    if (cartObject.TryGetComponent(out CartChargingStation.CartReadout readout) &&
+    if (cartObject.TryGetComponent(out CartReadout readout) &&
         readout.BatteryForDisplay() is { } upgradeBattery)
       Row(FormattableString.Invariant($"Charge  {upgradeBattery.Charge:F2}/{upgradeBattery.Capacity:F2}"));
     Row(FormattableString.Invariant($"Compression  Lv{status.Compression}  ({status.CompressionPercent:0.##}%)"));

@@ -138,7 +138,7 @@ internal sealed class Compressor : MonoBehaviour
         }
 
         // Floored at 0 when pending purchases exceed stock.
-        return Math.Max(0, total - CartChargingStation.RunState.PendingPocket);
+        return Math.Max(0, total - RunState.PendingPocket);
     }
 
     /// <summary>
@@ -166,7 +166,7 @@ internal sealed class Compressor : MonoBehaviour
     /// </summary>
     private static void RegisterCart(Component __instance)
     {
-        _instance?._carts.Add(new Cart(__instance!));
+        _instance?._carts.Add(new Cart(__instance));
     }
 
     /// <summary>
@@ -282,7 +282,7 @@ internal sealed class Compressor : MonoBehaviour
         CartWeight.UpdateLoads(_requestedWeight);
 
         // Clients enable pockets from the host's networked status.
-        if (!authority && CartChargingStation.NetworkSession.Usable)
+        if (!authority && NetworkSession.Usable)
         {
             foreach (var cart in _carts)
             {
@@ -307,23 +307,22 @@ internal sealed class Compressor : MonoBehaviour
                 continue;
             }
             // A module a player is holding is not consumed. Only resting cargo is installed.
-            var isGrabbed = _grabbed.GetValue(item);
-            if (isGrabbed is bool held && held)
+            if (_grabbed.GetValue(item) is bool held && held)
             {
                 continue;
             }
 
             var upgradable = module switch
             {
-                CartChargingStation.UpgradeKind.Compression =>
+                UpgradeKind.Compression =>
                     // Stops once another level would not raise the percent.
                     upgrades.Compression < int.MaxValue &&
                     Settings.GlobalPercent(upgrades.Compression + 1) >
                     Settings.GlobalPercent(upgrades.Compression),
-                CartChargingStation.UpgradeKind.Stamina =>
+                UpgradeKind.Stamina =>
                     upgrades.StaminaLevel < int.MaxValue,
-                CartChargingStation.UpgradeKind.Pocket => !upgrades.Pocket,
-                CartChargingStation.UpgradeKind.Weight =>
+                UpgradeKind.Pocket => !upgrades.Pocket,
+                UpgradeKind.Weight =>
                     // Stops once another level would not raise the percent.
                     upgrades.WeightLevel < int.MaxValue &&
                     WeightReduction(upgrades.WeightLevel + 1) >
@@ -341,20 +340,20 @@ internal sealed class Compressor : MonoBehaviour
             }
             switch (module)
             {
-                case CartChargingStation.UpgradeKind.Compression:
+                case UpgradeKind.Compression:
                     upgrades.Compression++;
                     break;
-                case CartChargingStation.UpgradeKind.Stamina:
+                case UpgradeKind.Stamina:
                     upgrades.StaminaLevel++;
                     break;
-                case CartChargingStation.UpgradeKind.Pocket:
+                case UpgradeKind.Pocket:
                     upgrades.Pocket = true;
                     break;
-                case CartChargingStation.UpgradeKind.Weight:
+                case UpgradeKind.Weight:
                     upgrades.WeightLevel++;
                     break;
             }
-            Plugin.Log($"{CartChargingStation.WorkshopShop.Label(module)} installed on " +
+            Plugin.Log($"{WorkshopShop.Label(module)} installed on " +
                        $"{cart.Key ?? cart.Body.name}.");
         }
 
@@ -369,7 +368,7 @@ internal sealed class Compressor : MonoBehaviour
         {
             if (!(obj is Component item) || item == null || !item.gameObject.activeInHierarchy ||
                 item.GetComponent(_cartType) != null ||
-                CartChargingStation.WorkshopShop.IsShopItem(item.gameObject))
+                WorkshopShop.IsShopItem(item.gameObject))
             {
                 continue;
             }
@@ -393,10 +392,9 @@ internal sealed class Compressor : MonoBehaviour
             {
                 continue;
             }
-            var isGrabbed = _grabbed.GetValue(item);
             // A held item is not newly shrunk. An item already owned keeps its request, so it is
             // not restored while held.
-            if (isGrabbed is bool grabbed && grabbed && !_ownedScales.ContainsKey(item.gameObject))
+            if (_grabbed.GetValue(item) is bool grabbed && grabbed && !_ownedScales.ContainsKey(item.gameObject))
             {
                 continue;
             }
