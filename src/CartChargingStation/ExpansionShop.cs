@@ -101,16 +101,16 @@ namespace CartChargingStation
             Vector3 forward = Vector3.Cross(right, Vector3.up);
             Vector3 standPos = table.position - right * 2.8f + forward * 0.55f;
             standPos = FloorAt(standPos, table.position.y);
-            Vector3 standerPos = standPos + Vector3.up * 0.38f;
-            Quaternion standerRot = Quaternion.LookRotation(forward);
+            Vector3 rackPosition = standPos + Vector3.up * 0.38f;
+            Quaternion rackRotation = Quaternion.LookRotation(forward);
             if (ChargingFeature.Multiplayer.Invoke())
-                NetworkSession.SpawnRack(standerPos, standerRot);
+                NetworkSession.SpawnRack(rackPosition, rackRotation);
             else
             {
-                GameObject standerObj = BuildRack(false);
-                standerObj.transform.SetParent(table, true);
-                standerObj.transform.SetPositionAndRotation(standerPos, standerRot);
-                standerObj.SetActive(true);
+                GameObject rack = BuildRack(false);
+                rack.transform.SetParent(table, true);
+                rack.transform.SetPositionAndRotation(rackPosition, rackRotation);
+                rack.SetActive(true);
             }
 
             Dictionary<UpgradeKind, int> counts = new Dictionary<UpgradeKind, int>();
@@ -453,7 +453,7 @@ namespace CartChargingStation
         {
             List<ExpansionItem> result = new List<ExpansionItem>();
             GameObject extractionRoom = checkout != null ? _extractRoom.GetValue(checkout) as GameObject : null;
-            Component customer = extractionRoom != null
+            Component checkoutRoom = extractionRoom != null
                 ? extractionRoom.GetComponentInChildren(_room, true) ?? extractionRoom.GetComponentInParent(_room)
                 : null;
             foreach (ExpansionItem item in Sale)
@@ -465,7 +465,7 @@ namespace CartChargingStation
                     item.transform.rotation, LayerMask.GetMask("RoomVolume"), QueryTriggerInteraction.Collide))
                 {
                     Component itemRoom = box.GetComponentInParent(_room);
-                    if (customer == null || customer != itemRoom)
+                    if (checkoutRoom == null || checkoutRoom != itemRoom)
                     {
                         if (itemRoom == null)
                             continue;

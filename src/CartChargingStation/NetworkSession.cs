@@ -59,17 +59,17 @@ namespace CartChargingStation
 
         private static bool CompatibleRoom()
         {
-            var s = _instance; var room = PhotonNetwork.CurrentRoom;
+            var session = _instance; var room = PhotonNetwork.CurrentRoom;
             // Every check must pass: prefabs registered, the same Room object Update last saw, and
             // a master who is still the one recorded on joining. After a host migration the room
             // stays incompatible until a different room is entered.
-            if (s == null || !s._prefabsReady || !PhotonNetwork.InRoom || room == null ||
-                !ReferenceEquals(room, s._room) || room.MasterClientId != s._initialHost) return false;
+            if (session == null || !session._prefabsReady || !PhotonNetwork.InRoom || room == null ||
+                !ReferenceEquals(room, session._room) || room.MasterClientId != session._initialHost) return false;
             // One player without the exact same protocol string, or with an empty one because its
             // prefabs failed, disables sharing for everyone.
-            foreach (Player p in room.Players.Values)
-                if (!p.CustomProperties.TryGetValue(Capability, out object value) ||
-                    !(value is string protocol) || protocol != s._protocol) return false;
+            foreach (Player player in room.Players.Values)
+                if (!player.CustomProperties.TryGetValue(Capability, out object value) ||
+                    !(value is string protocol) || protocol != session._protocol) return false;
             return true;
         }
 
@@ -203,11 +203,11 @@ namespace CartChargingStation
                 // view 1001 with charge 0.5 and capacity 1.5 gives "1001,0.50,1.50;".
                 _local.Clear();
                 CartCharge.CollectNetworkCarts(_local);
-                var b = new StringBuilder();
-                foreach (KeyValuePair<int, CartBatteryState> k in _local)
-                    b.Append(FormattableString.Invariant(
-                        $"{k.Key},{k.Value.Charge:F2},{k.Value.Capacity:F2};"));
-                string next = b.ToString();
+                var builder = new StringBuilder();
+                foreach (KeyValuePair<int, CartBatteryState> cart in _local)
+                    builder.Append(FormattableString.Invariant(
+                        $"{cart.Key},{cart.Value.Charge:F2},{cart.Value.Capacity:F2};"));
+                string next = builder.ToString();
                 if (_snapshot != next)
                 {
                     var props = new Hashtable();

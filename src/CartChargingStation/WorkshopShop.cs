@@ -53,9 +53,9 @@ public static class WorkshopShop
   internal static bool TryGetModule(GameObject item, out UpgradeKind kind)
   {
     // Items still for sale and Battery items are not treated as installable modules.
-    if (item.TryGetComponent(out ExpansionItem authored) && !authored.ForSale && authored.Kind != UpgradeKind.Battery)
+    if (item.TryGetComponent(out ExpansionItem expansion) && !expansion.ForSale && expansion.Kind != UpgradeKind.Battery)
     {
-      kind = authored.Kind;
+      kind = expansion.Kind;
       return true;
     }
 

@@ -45,15 +45,15 @@ internal static class CartSave
 
     internal static void Install(Harmony harmony)
     {
-        var repoSave = GameType("StatsManager");
-        _saveName = Field(repoSave, "saveFileCurrent");
-        _saveReady = Field(repoSave, "saveFileReady");
-        _checkpoint = Method(repoSave, "GetRunStatSaveLevel");
-        P(repoSave, "SaveGame", "Save", typeof(string));
-        P(repoSave, "LoadGame", "Load", typeof(string), typeof(List<string>));
-        P(repoSave, "SaveFileCreate", "Reset", typeof(string), typeof(bool));
-        P(GameType("RunManager"), "ResetProgress", "Reset");
-        void P(Type type, string original, string postfix, params Type[] args) =>
+        var saves = GameType("StatsManager");
+        _saveName = Field(saves, "saveFileCurrent");
+        _saveReady = Field(saves, "saveFileReady");
+        _checkpoint = Method(saves, "GetRunStatSaveLevel");
+        Postfix(saves, "SaveGame", "Save", typeof(string));
+        Postfix(saves, "LoadGame", "Load", typeof(string), typeof(List<string>));
+        Postfix(saves, "SaveFileCreate", "Reset", typeof(string), typeof(bool));
+        Postfix(GameType("RunManager"), "ResetProgress", "Reset");
+        void Postfix(Type type, string original, string postfix, params Type[] args) =>
             harmony.Patch(Method(type, original, args), postfix:
                 new HarmonyMethod(typeof(CartSave), postfix));
     }

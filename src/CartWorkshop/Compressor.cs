@@ -522,15 +522,15 @@ internal sealed class Compressor : MonoBehaviour
             }
             // Reapplied when not yet owned, when the factor changed, or when the scale was lost
             // elsewhere.
-            var current = _ownedScales.TryGetValue(body, out var requested);
-            if (!current || !Mathf.Approximately(requested, request.Value) ||
+            var owned = _ownedScales.TryGetValue(body, out var ownedFactor);
+            if (!owned || !Mathf.Approximately(ownedFactor, request.Value) ||
                 !ScaleManager.IsScaled(body))
             {
                 var options = ScaleOptions.Default;
                 options.Factor = request.Value;
                 options.Speed = TransitionSpeed(
                     body, ScaleManager.GetController(body), request.Value,
-                    Mathf.Abs((current ? requested : 1f) - request.Value),
+                    Mathf.Abs((owned ? ownedFactor : 1f) - request.Value),
                     Settings.CompressSeconds);
                 // Covers the full distance back to 1 in RestoreSeconds. Example: factor 0.6 over 2
                 // s gives 0.2 per second. The floor keeps the speed above zero.
@@ -549,7 +549,7 @@ internal sealed class Compressor : MonoBehaviour
                 _ownedScales[body] = request.Value;
 
                 // Already owned, so forcing only replaces this component's own earlier scale.
-                if (current)
+                if (owned)
                 {
                     ScaleManager.ForceApply(body, options);
                     continue;
